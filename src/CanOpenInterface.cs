@@ -1029,8 +1029,8 @@ namespace FourPortViewer
         private void CanOpenReadThreadFunc()
         {
             // Register the receive event with the PCAN-Basic channel
-            uint Val = Convert.ToUInt32(m_CanOpenReceiveEvent.SafeWaitHandle.DangerousGetHandle().ToInt32());
-            TPCANStatus CANResult = PCANBasic.SetValue(m_PCAN_UsbBusPort, TPCANParameter.PCAN_RECEIVE_EVENT, ref Val, (uint)sizeof(UInt32));
+            UInt64 Val = Convert.ToUInt64(m_CanOpenReceiveEvent.SafeWaitHandle.DangerousGetHandle().ToInt64());
+            TPCANStatus CANResult = PCANBasic.SetValue(m_PCAN_UsbBusPort, TPCANParameter.PCAN_RECEIVE_EVENT, ref Val, (uint)sizeof(UInt64));
             if (CANResult != TPCANStatus.PCAN_ERROR_OK)
             {
                 MessageBox.Show("Got an error");

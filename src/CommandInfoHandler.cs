@@ -206,8 +206,8 @@ namespace FourPortViewer
             List<DeviceInfo> hdwList = null;
             List<string> filteredCommandGroupList;
 
-            // Any hardware type without a case, such as ModBusRtu, leaves hdwList null, so the
-            // method returns null instead of an empty array.
+            // A hardware type without a case would leave hdwList null, so the method would return
+            // null instead of an empty array. ModBusRtu takes the ModBus rows.
             switch (hardwareType)
             {
                 case HardwareType.CanOpen:
@@ -219,6 +219,7 @@ namespace FourPortViewer
                     hdwList = deviceInfoList.FindAll(devInf => devInf.ID == deviceID && devInf.Interface == m_SerialCOMStr);
                     break;
                 case HardwareType.ModBus:
+                case HardwareType.ModBusRtu:
                     hdwList = deviceInfoList.FindAll(devInf => devInf.ID == deviceID && devInf.Interface == m_ModbusUDPStr && devInf.CmdGroup != "Communication");
                     break;
 
@@ -269,6 +270,7 @@ namespace FourPortViewer
 
                     break;
                 case HardwareType.ModBus:
+                case HardwareType.ModBusRtu:
                     hdwList = deviceInfoList.FindAll(devInf => devInf.ID == deviceID && devInf.Interface == m_ModbusUDPStr
                         && devInf.CmdGroup != "Communication");
                     break;

@@ -213,7 +213,7 @@ namespace FourPortViewer
                         {
                             // open the port
                             m_Parent.m_OpenPortWorkerResult = devInterface.OpenPort();
-                            if (m_Parent.m_OpenPortWorkerResult != DeviceResult.DeviceCreated)
+                            if (m_Parent.m_OpenPortWorkerResult != DeviceResult.Ok)
                             {
                                 switch (portinfo.hardwareType)
                                 {
@@ -271,7 +271,7 @@ namespace FourPortViewer
                                         break;
                                 }
                                 // we have an error
-                                if (m_Parent.m_OpenPortWorkerResult != DeviceResult.DeviceCreated)
+                                if (m_Parent.m_OpenPortWorkerResult != DeviceResult.Ok)
                                 {
                                     // The interface that failed is not stored anywhere, so the
                                     // next call creates a new one.
