@@ -1,5 +1,4 @@
 using System;
-using System.IO.Ports;
 
 namespace FourPortViewer
 {
@@ -9,20 +8,14 @@ namespace FourPortViewer
     /// the value, "OK" when a value was taken, or "ERR". Each request and answer holds
     /// WriteCommandLock.
     /// </summary>
-    public class ComPortInterface : IDeviceInterface
+    public class ComPortInterface : SerialPortInterface, IDeviceInterface
     {
         #region Private variables
-
-        public object WriteCommandLock;
 
         /// <summary>
         /// Error answer of the device.
         /// </summary>
         private const string m_ErrorAnswer = "ERR";
-        /// <summary>
-        /// Answer timeout in milliseconds when a row's TimeoutMS is not a number.
-        /// </summary>
-        private const int m_DefaultTimeOut = 1000;
         /// <summary>
         /// The ID row of Config\CommandInfoList.txt as far as TestPort needs it: the device has
         /// no command list before it is tested.
@@ -32,66 +25,14 @@ namespace FourPortViewer
             COMCmd = "ID", COMStartStr = "#", COMEndStr = ";", TimeoutMS = "1000"
         };
 
-        private string m_ComPort;
-        private int m_ComBaudRate;
-        private SerialPort m_SerialPort = null;
-
         #endregion
 
-        /// <summary>
-        /// Only stores the settings; the port is opened in OpenPort.
-        /// </summary>
         public ComPortInterface(PortInfo portinfo)
+            : base(portinfo)
         {
-            WriteCommandLock = new object();
-            m_ComPort = portinfo.comPort;
-            m_ComBaudRate = portinfo.comBaudRate;
         }
 
         #region Port handling
-
-        /// <summary>
-        /// A failed open leaves no port behind, so DeviceManager's background retry can call this
-        /// again.
-        /// </summary>
-        public DeviceResult OpenPort()
-        {
-            if (m_SerialPort != null)
-            {
-                return DeviceResult.PortAlreadyOpened;
-            }
-            SerialPort serialPort = new SerialPort(m_ComPort, m_ComBaudRate);
-            serialPort.NewLine = "\n";
-            try
-            {
-                serialPort.Open();
-                m_SerialPort = serialPort;
-                return DeviceResult.Ok;
-            }
-            catch
-            {
-                serialPort.Dispose();
-                return DeviceResult.PortOpenError;
-            }
-        }
-
-        public DeviceResult ClosePort()
-        {
-            if (m_SerialPort == null)
-            {
-                return DeviceResult.PortAlreadyClosed;
-            }
-            try
-            {
-                m_SerialPort.Close();
-                m_SerialPort = null;
-                return DeviceResult.Ok;
-            }
-            catch
-            {
-                return DeviceResult.PortCloseError;
-            }
-        }
 
         /// <summary>
         /// Asks the device for its ID; any answer but the error word counts as present.
@@ -101,14 +42,6 @@ namespace FourPortViewer
             string answer;
             DeviceResult result = Request(m_IdCommand, subAddress, null, out answer);
             return result == DeviceResult.Ok || result == DeviceResult.PortNotOpened ? result : DeviceResult.NoDevice;
-        }
-
-        /// <summary>
-        /// Nothing auto-sends on this line.
-        /// </summary>
-        public DeviceResult StopAutoSend(byte address, byte subAddress)
-        {
-            return DeviceResult.Ok;
         }
 
         #endregion
@@ -176,12 +109,7 @@ namespace FourPortViewer
                 }
                 try
                 {
-                    int timeOut;
-                    if (!int.TryParse(commandInfo.TimeoutMS, out timeOut))
-                    {
-                        timeOut = m_DefaultTimeOut;
-                    }
-                    m_SerialPort.ReadTimeout = timeOut;
+                    m_SerialPort.ReadTimeout = TimeOutTime(commandInfo);
                     // a late answer to an earlier request must not be taken for this one
                     m_SerialPort.DiscardInBuffer();
                     m_SerialPort.WriteLine(commandInfo.COMStartStr + subAddress + commandInfo.COMCmd

@@ -1,5 +1,4 @@
 using System;
-using System.IO.Ports;
 
 namespace FourPortViewer
 {
@@ -9,16 +8,10 @@ namespace FourPortViewer
     /// first, read with function 03 and written with function 16. Each request and answer holds
     /// WriteCommandLock.
     /// </summary>
-    public class ModBusInterface : IDeviceInterface
+    public class ModBusInterface : SerialPortInterface, IDeviceInterface
     {
         #region Private variables
 
-        public object WriteCommandLock;
-
-        /// <summary>
-        /// Answer timeout in milliseconds when a row's TimeoutMS is not a number.
-        /// </summary>
-        private const int m_DefaultTimeOut = 1000;
         /// <summary>
         /// The ID row of Config\CommandInfoList.txt as far as TestPort needs it: the device has
         /// no command list before it is tested.
@@ -28,65 +21,14 @@ namespace FourPortViewer
             MODbus = "0", TimeoutMS = "1000"
         };
 
-        private string m_ComPort;
-        private int m_ComBaudRate;
-        private SerialPort m_SerialPort = null;
-
         #endregion
 
-        /// <summary>
-        /// Only stores the settings; the port is opened in OpenPort.
-        /// </summary>
         public ModBusInterface(PortInfo portinfo)
+            : base(portinfo)
         {
-            WriteCommandLock = new object();
-            m_ComPort = portinfo.comPort;
-            m_ComBaudRate = portinfo.comBaudRate;
         }
 
         #region Port handling
-
-        /// <summary>
-        /// A failed open leaves no port behind, so DeviceManager's background retry can call this
-        /// again.
-        /// </summary>
-        public DeviceResult OpenPort()
-        {
-            if (m_SerialPort != null)
-            {
-                return DeviceResult.PortAlreadyOpened;
-            }
-            SerialPort serialPort = new SerialPort(m_ComPort, m_ComBaudRate);
-            try
-            {
-                serialPort.Open();
-                m_SerialPort = serialPort;
-                return DeviceResult.Ok;
-            }
-            catch
-            {
-                serialPort.Dispose();
-                return DeviceResult.PortOpenError;
-            }
-        }
-
-        public DeviceResult ClosePort()
-        {
-            if (m_SerialPort == null)
-            {
-                return DeviceResult.PortAlreadyClosed;
-            }
-            try
-            {
-                m_SerialPort.Close();
-                m_SerialPort = null;
-                return DeviceResult.Ok;
-            }
-            catch
-            {
-                return DeviceResult.PortCloseError;
-            }
-        }
 
         /// <summary>
         /// Reads the ID register; only a good answer counts as present.
@@ -96,14 +38,6 @@ namespace FourPortViewer
             string value;
             DeviceResult result = ReadCommand(m_IdCommand, address, subAddress, out value);
             return result == DeviceResult.Ok || result == DeviceResult.PortNotOpened ? result : DeviceResult.NoDevice;
-        }
-
-        /// <summary>
-        /// Nothing auto-sends on this line.
-        /// </summary>
-        public DeviceResult StopAutoSend(byte address, byte subAddress)
-        {
-            return DeviceResult.Ok;
         }
 
         #endregion
@@ -175,12 +109,6 @@ namespace FourPortViewer
                 returnValue = Int32.Parse(returnValue).ToString("X4");
             }
             return status;
-        }
-
-        private int TimeOutTime(CommandInfo commandInfo)
-        {
-            int timeOut;
-            return int.TryParse(commandInfo.TimeoutMS, out timeOut) ? timeOut : m_DefaultTimeOut;
         }
 
         /// <summary>
