@@ -105,7 +105,15 @@ namespace Peak.Can.Basic
             {
                 return TPCANStatus.PCAN_ERROR_NOCONNECTION;
             }
-            ch.ReceiveEvent = new AutoResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(new IntPtr((long)value), false) };
+            lock (ch.Received)
+            {
+                ch.ReceiveEvent = new AutoResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(new IntPtr((long)value), false) };
+                // frames that came before the event was registered
+                if (ch.Received.Count > 0)
+                {
+                    ch.ReceiveEvent.Set();
+                }
+            }
             return TPCANStatus.PCAN_ERROR_OK;
         }
 
@@ -192,10 +200,10 @@ namespace Peak.Can.Basic
                     lock (ch.Received)
                     {
                         ch.Received.Enqueue(msg);
-                    }
-                    if (ch.ReceiveEvent != null)
-                    {
-                        ch.ReceiveEvent.Set();
+                        if (ch.ReceiveEvent != null)
+                        {
+                            ch.ReceiveEvent.Set();
+                        }
                     }
                 }
             }

@@ -1,4 +1,7 @@
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace FourPortViewer.Tests
@@ -46,6 +49,28 @@ namespace FourPortViewer.Tests
                 Assert.Equal(DeviceResult.NoDevice, manager.CreateDevice(silent, false, out other));
                 Assert.Equal(DeviceResult.DeviceRemoved, manager.RemoveDevice(device));
             }
+        }
+
+        [Fact]
+        public void AFirstFailedOpenIsRetriedInTheBackground()
+        {
+            m_Bench.Set("com 4 ID 4660");
+            string late = m_Bench.ComPort + "-late";
+            Thread link = new Thread(() =>
+            {
+                Thread.Sleep(300);
+                Process.Start("ln", "-s " + m_Bench.ComPort + " " + late).WaitForExit();
+            });
+            using (FourPortViewer viewer = new FourPortViewer())
+            {
+                PortInfo port = new PortInfo { hardwareType = HardwareType.ComPort, comPort = late, comBaudRate = 9600, subAddress = 4 };
+                Device device;
+                link.Start();
+                Assert.Equal(DeviceResult.DeviceCreated, viewer.m_DeviceManager.CreateDevice(port, false, out device));
+                Assert.True(viewer.m_WorkIsDone);
+                Assert.Equal(DeviceResult.DeviceRemoved, viewer.m_DeviceManager.RemoveDevice(device));
+            }
+            File.Delete(late);
         }
 
         [Fact]

@@ -81,6 +81,11 @@ namespace FourPortViewer.Tests
                     BenchFixture.Click(terminal, "ReadButton");
                     Assert.Equal("1010", value.Text);
                     Assert.Equal("", result.Text);
+
+                    command.SelectedItem = "TR - Soft trigger";
+                    BenchFixture.Click(terminal, "WriteButton");
+                    m_Bench.Expect("can 208 02 01 -> (no answer)");
+                    Assert.Equal("", result.Text);
                 }
                 viewer.m_DeviceManager.RemoveDevice(device);
             }
