@@ -150,6 +150,11 @@ namespace FourPortViewer
 
                         if (m_CANOpened)
                         {
+                            // ClosePort disposes the poll timer, so a reopened port gets a new one.
+                            if (m_CAN_PDOR_DataPollTimer == null)
+                            {
+                                SetupCAN_PDOR_DataPollTimer();
+                            }
                             m_CanOpenReadThread = new System.Threading.Thread(m_ThreadDelegate);
                             // Background, so a running read thread does not keep the process alive
                             // after the main form closes.
@@ -194,7 +199,7 @@ namespace FourPortViewer
 
                     m_CAN_PDOR_DataPollTimer.Stop();
                     m_CAN_PDOR_DataPollTimer.Dispose();
-                    // After this the timer is null; OpenPort does not create a new one.
+                    // After this the timer is null until OpenPort creates a new one.
                     m_CAN_PDOR_DataPollTimer = null;
 
                     if (m_CanOpenReadThread != null)
@@ -474,9 +479,9 @@ namespace FourPortViewer
                                     case "Int32":
                                         return WriteCanCommand(0x23, index, subIndex, address, subAddress, int.Parse(outValue), out sdoMsg, TimeOutTime(commandInfo));
                                     case "Single":
-                                        // The cast truncates toward zero: "3.7" sends 3 and "-2.9"
-                                        // sends -2.
-                                        return WriteCanCommand(0x23, index, subIndex, address, subAddress, (int)float.Parse(outValue), out sdoMsg, TimeOutTime(commandInfo));
+                                        // The float's four IEEE bytes are sent, as ReadCommand
+                                        // decodes them with GetSDODataAsSingle.
+                                        return WriteCanCommand(0x23, index, subIndex, address, subAddress, BitConverter.ToInt32(BitConverter.GetBytes(float.Parse(outValue)), 0), out sdoMsg, TimeOutTime(commandInfo));
                                     default:
                                         return DeviceResult.WriteBadInputPar;
                                 }
@@ -736,7 +741,7 @@ namespace FourPortViewer
         }
 
         /// <summary>
-        /// Sends one SDO request and takes the next SDO frame queued by the read thread. Indices
+        /// Sends one SDO request and takes the first SDO frame queued after it. Indices
         /// 0x2004 to 0x2006 are sent unshifted, with subAddress as the data word and value ignored.
         /// Other indices are shifted by subAddress: 0x2300 with sub-address 2 becomes 0x2302.
         /// outCANMsg is the response, or the request itself on timeout.
@@ -761,7 +766,13 @@ namespace FourPortViewer
                             MakeSDOmsg(cs, (Int16)(index + subAddress), subIndex, value, out CanMsg, address);
                         }
 
-                        m_CanOpenReceivedDataEvent.Reset();
+                        lock (m_InputCanSDOElementList)
+                        {
+                            // A reply that came after an earlier request timed out is dropped with
+                            // its signal, so element 0 below answers this request.
+                            m_InputCanSDOElementList.Clear();
+                            m_CanOpenReceivedDataEvent.Reset();
+                        }
                         PCANBasic.Write(m_PCAN_UsbBusPort, ref CanMsg);
 
                         // wait (intelligently) for response
@@ -1132,8 +1143,8 @@ namespace FourPortViewer
         #region Timer
 
         /// <summary>
-        /// Interval in milliseconds. The timer must not have been disposed by ClosePort, and
-        /// System.Timers.Timer rejects values of 0 or less.
+        /// Interval in milliseconds. The port must be open, as ClosePort disposes the timer until
+        /// the next OpenPort, and System.Timers.Timer rejects values of 0 or less.
         /// </summary>
         public void SetPollTimerInterval(bool useDefault, int interval)
         {
