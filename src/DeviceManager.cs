@@ -235,21 +235,31 @@ namespace FourPortViewer
                                             case DeviceResult.PortOpenError:
                                                 // retry opening the port in the background
                                                 m_Parent.m_WorkIsDone = false;
-                                                // The worker is expected to set m_WorkIsDone and to
-                                                // overwrite m_OpenPortWorkerResult. The lock is
-                                                // still held while it runs.
-                                                m_Parent.OpenPortBackground.RunWorkerAsync(devInterface);
-                                                // Up to 20 waits of 100 ms each, about 2 seconds.
-                                                // DoEvents keeps the UI responsive and lets
-                                                // completion events run while the lock is held.
-                                                for (int i = 0; i < 20; i++)//wait 2 seconds to open port
+                                                // A retry of an earlier call that still runs keeps
+                                                // the worker busy; this call then shows its own
+                                                // error at once.
+                                                if (!m_Parent.OpenPortBackground.IsBusy)
                                                 {
-                                                    System.Threading.Thread.Sleep(100);
-                                                    System.Windows.Forms.Application.DoEvents();
-                                                    if (m_Parent.m_WorkIsDone)
+                                                    // The worker is expected to set m_WorkIsDone and to
+                                                    // overwrite m_OpenPortWorkerResult. The lock is
+                                                    // still held while it runs.
+                                                    m_Parent.OpenPortBackground.RunWorkerAsync(devInterface);
+                                                    // Up to 20 waits of 100 ms each, about 2 seconds.
+                                                    // DoEvents keeps the UI responsive and lets
+                                                    // completion events run while the lock is held.
+                                                    // The window takes no input meanwhile, so no click
+                                                    // starts a nested connect or disconnect.
+                                                    m_Parent.Enabled = false;
+                                                    for (int i = 0; i < 20; i++)//wait 2 seconds to open port
                                                     {
-                                                        break;
+                                                        System.Threading.Thread.Sleep(100);
+                                                        System.Windows.Forms.Application.DoEvents();
+                                                        if (m_Parent.m_WorkIsDone)
+                                                        {
+                                                            break;
+                                                        }
                                                     }
+                                                    m_Parent.Enabled = true;
                                                 }
                                                 // If the worker has not finished within the wait,
                                                 // the result is still the first PortOpenError and

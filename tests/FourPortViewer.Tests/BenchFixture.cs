@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -106,6 +108,28 @@ namespace FourPortViewer.Tests
         {
             Field<Button>(form, button).PerformClick();
             Application.DoEvents();
+        }
+
+        /// <summary>
+        /// Runs the action while a timer closes each message box that it shows; returns their count.
+        /// </summary>
+        public static int CloseMessageBoxes(Action action)
+        {
+            HashSet<Form> closed = new HashSet<Form>();
+            using (Timer timer = new Timer { Interval = 200 })
+            {
+                timer.Tick += (sender, e) =>
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
+                    {
+                        box.Close();
+                        closed.Add(box);
+                    }
+                };
+                timer.Start();
+                action();
+            }
+            return closed.Count;
         }
     }
 

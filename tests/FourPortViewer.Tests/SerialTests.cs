@@ -71,6 +71,16 @@ namespace FourPortViewer.Tests
                 Assert.Equal(DeviceResult.DeviceRemoved, viewer.m_DeviceManager.RemoveDevice(device));
             }
             File.Delete(late);
+
+            // A retry that still runs from an earlier connect leaves this failed open to the user.
+            using (FourPortViewer viewer = new FourPortViewer())
+            {
+                PortInfo none = new PortInfo { hardwareType = HardwareType.ComPort, comPort = late, comBaudRate = 9600, subAddress = 4 };
+                viewer.OpenPortBackground.RunWorkerAsync(new ComPortInterface(none));
+                Device device;
+                Assert.Equal(1, BenchFixture.CloseMessageBoxes(() =>
+                    Assert.Equal(DeviceResult.PortOpenError, viewer.m_DeviceManager.CreateDevice(none, false, out device))));
+            }
         }
 
         [Fact]
