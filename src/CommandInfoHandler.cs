@@ -352,10 +352,9 @@ namespace FourPortViewer
         /// <returns></returns>
         public string GetDeviceName(string deviceID)
         {
-            // Both lookups take the first match, and either one throws NullReferenceException when
-            // nothing matches.
-            string familyName = deviceInfoList.Find((devInf) => devInf.ID == deviceID).Family;
-            return hardwareInfoList.Find((hdwInf) => hdwInf.family == familyName).Trademark;
+            // Both lookups take the first match; when either finds nothing, the name is null.
+            string familyName = deviceInfoList.Find((devInf) => devInf.ID == deviceID)?.Family;
+            return hardwareInfoList.Find((hdwInf) => hdwInf.family == familyName)?.Trademark;
         }
         /// <summary>
         /// returns the full command info list
