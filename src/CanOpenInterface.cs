@@ -33,7 +33,7 @@ namespace FourPortViewer
         /// Once the count is above this, the PDO list is emptied before the next add, which bounds
         /// memory.
         /// </summary>
-        private const int m_MaxInputCanPD01ElementListItems = 10000;
+        private const int m_MaxInputCanPDOElementListItems = 10000;
         /// <summary>
         /// Default SDO response timeout in milliseconds; also the read thread's wait slice and the
         /// close delay.
@@ -81,7 +81,7 @@ namespace FourPortViewer
 
         #endregion
 
-        #region Contructors, etc
+        #region Constructors, etc
 
         /// <summary>
         /// The poll timer starts here, before the port is opened.
@@ -140,11 +140,9 @@ namespace FourPortViewer
             {
                 try
                 {
-                    TPCANStatus Result;
+                    TPCANStatus Result = PCANBasic.Initialize(m_PCAN_UsbBusPort, m_PCANBaudrate);
 
-                    Result = PCANBasic.Initialize(m_PCAN_UsbBusPort, m_PCANBaudrate);
-
-                    if( ( Result == TPCANStatus.PCAN_ERROR_OK) )
+                    if (Result == TPCANStatus.PCAN_ERROR_OK)
                     {
                         m_CANOpened = (Result == TPCANStatus.PCAN_ERROR_OK);
 
@@ -188,8 +186,8 @@ namespace FourPortViewer
             {
                 if (m_CANOpened)
                 {
-                    TPCANStatus m_CANclosedResult = PCANBasic.Uninitialize(m_PCAN_UsbBusPort);
-                    m_CANOpened = !(m_CANclosedResult == TPCANStatus.PCAN_ERROR_OK);
+                    TPCANStatus closeResult = PCANBasic.Uninitialize(m_PCAN_UsbBusPort);
+                    m_CANOpened = !(closeResult == TPCANStatus.PCAN_ERROR_OK);
                     m_CAN_PDOR_DataPollTimerContinue = false;
 
                     m_ThreadRun = false;
@@ -246,7 +244,7 @@ namespace FourPortViewer
 
                         SendNMTStop(address);
 
-                        if (WriteCanCommand((byte) 64, 0x2300, 0xB, address, subAddress, 0, out CANMsg, m_ReceivedDataTimeOut) == DeviceResult.Ok)
+                        if (WriteCanCommand(0x40, 0x2300, 0xB, address, subAddress, 0, out CANMsg, m_ReceivedDataTimeOut) == DeviceResult.Ok)
                         {
                             return DeviceResult.Ok;
                         }
@@ -280,7 +278,7 @@ namespace FourPortViewer
 
                         SendNMTStop(address);
 
-                        if (WriteCanCommand((byte)64, 0x2300, 0xB, address, subAddress, 0, out CANMsg, timeOut) == DeviceResult.Ok)
+                        if (WriteCanCommand(0x40, 0x2300, 0xB, address, subAddress, 0, out CANMsg, timeOut) == DeviceResult.Ok)
                         {
                             return DeviceResult.Ok;
                         }
@@ -414,8 +412,7 @@ namespace FourPortViewer
         public DeviceResult StartTerminalView(Device device)
         {
 
-            TerminalWindowCAN terminalWindow = null;
-            terminalWindow = new TerminalWindowCAN(this, device);
+            TerminalWindowCAN terminalWindow = new TerminalWindowCAN(this, device);
             terminalWindow.ShowDialog();
             terminalWindow.Dispose();
             return DeviceResult.Ok;
@@ -554,9 +551,9 @@ namespace FourPortViewer
 
                 returnValue = "";
 
-                if (System.Linq.Enumerable.Count(commandInfo.CANopen) > 0)
+                if (commandInfo.CANopen.Count() > 0)
                 {
-                    if ((System.Linq.Enumerable.Count(commandInfo.CANopen) == 12) && commandInfo.CANopen.StartsWith("SDO"))
+                    if ((commandInfo.CANopen.Count() == 12) && commandInfo.CANopen.StartsWith("SDO"))
                     {
                         index = IndexFromCommand(commandInfo);
                         subIndex = SubIndexFromCommand(commandInfo);
@@ -607,9 +604,7 @@ namespace FourPortViewer
                 returnValue = "";
                 try
                 {
-                    DeviceResult status;
-
-                    status = ReadCommand(command, address, subAddress, out returnValue);
+                    DeviceResult status = ReadCommand(command, address, subAddress, out returnValue);
 
                     if (status == DeviceResult.Ok)
                     {
@@ -668,7 +663,7 @@ namespace FourPortViewer
 
                     // Get error code
                     TPCANMsg err;
-                    MakeSDOmsg((byte)0x40, (Int16)(0x1002 + subAddress), 0, 0, out err, address);
+                    MakeSDOmsg(0x40, (Int16)(0x1002 + subAddress), 0, 0, out err, address);
                     // Reset before sending, so a signal from an earlier frame cannot end the wait
                     // early.
                     m_CanOpenReceivedDataEvent.Reset();
@@ -677,10 +672,9 @@ namespace FourPortViewer
                     // wait (intelligently) for response
                     if (m_CanOpenReceivedDataEvent.WaitOne(m_ReceivedDataTimeOut))
                     {
-                        List<CanSDOElement> inputCanSDOElementListLocalRef;
                         int errorcode;
                         // wait for list lock
-                        lock (inputCanSDOElementListLocalRef = m_InputCanSDOElementList)
+                        lock (m_InputCanSDOElementList)
                         {
                             // Calculate device result
 
@@ -778,8 +772,7 @@ namespace FourPortViewer
                         // wait (intelligently) for response
                         if (m_CanOpenReceivedDataEvent.WaitOne(timeOutTime))
                         {
-                            List<CanSDOElement> inputCanSDOElementListLocalRef;
-                            lock (inputCanSDOElementListLocalRef = m_InputCanSDOElementList)
+                            lock (m_InputCanSDOElementList)
                             {
                                 outCANMsg = m_InputCanSDOElementList[0].CANMsg;
                                 m_InputCanSDOElementList.Clear();
@@ -1108,7 +1101,7 @@ namespace FourPortViewer
                                 {
                                     // The list is emptied rather than trimmed, so all older frames
                                     // are lost at once.
-                                    if (m_InputCanPDOElementList.Count() > m_MaxInputCanPD01ElementListItems)
+                                    if (m_InputCanPDOElementList.Count() > m_MaxInputCanPDOElementListItems)
                                     {
                                         m_InputCanPDOElementList.Clear();
                                     }
@@ -1154,7 +1147,6 @@ namespace FourPortViewer
                 return;
             }
             m_CAN_PDOR_DataPollTimer.Interval = interval;
-            return;
         }
 
         /// <summary>
@@ -1176,8 +1168,7 @@ namespace FourPortViewer
         /// </summary>
         private void CAN_PDOR_DataPollTimer_Tick(object sender, System.Timers.ElapsedEventArgs e)
         {
-            List<CanPDOElement> inputCanPDOElementListLocalRef;
-            lock (inputCanPDOElementListLocalRef = m_InputCanPDOElementList)
+            lock (m_InputCanPDOElementList)
             {
                 if (m_InputCanPDOElementList.Count > 0)
                 {
@@ -1188,10 +1179,7 @@ namespace FourPortViewer
             // The null test covers ClosePort disposing the timer between ticks.
             if (m_CAN_PDOR_DataPollTimerContinue && (m_CAN_PDOR_DataPollTimer != null))
             {
-                if (m_CAN_PDOR_DataPollTimer != null)
-                {
-                    m_CAN_PDOR_DataPollTimer.Start();
-                }
+                m_CAN_PDOR_DataPollTimer.Start();
             }
         }
 
