@@ -69,9 +69,8 @@ namespace FourPortViewer
             // Starts as null so that a request for zero lines, or a loop that never runs, reports
             // the end of the file.
             string line = null;
-            int readlines;
+            int readlines = 0;
             string[] strlist = new string[numberOfLinesToRead];
-            readlines = 0;
             // read lines until end
             while ((readlines < numberOfLinesToRead) && ((line = file.ReadLine()) != null))
             {
@@ -287,32 +286,31 @@ namespace FourPortViewer
                 // found in two device rows gives two copies of the command.
                 resultIEnumerable = from deviceInfo in hdwList
                                     from commandInfo in commandInfoList
-                                    let e = new { deviceInfo, commandInfo }
-                                    where e.deviceInfo.CName == e.commandInfo.Name
+                                    where deviceInfo.CName == commandInfo.Name
                                     select new CommandInfo
                                     {
                                         // A new object is built so that the Min and Max of the
                                         // device row can be set without changing the shared entry
                                         // in commandInfoList.
-                                        CANopen = e.commandInfo.CANopen,
-                                        CmdAccess = e.commandInfo.CmdAccess,
-                                        CmdAccessType = e.commandInfo.CmdAccessType,
-                                        CmdGroup = e.commandInfo.CmdGroup,
-                                        CmdTxt = e.commandInfo.CmdTxt,
-                                        Color = e.commandInfo.Color,
-                                        COMCmd = e.commandInfo.COMCmd,
-                                        COMEndStr = e.commandInfo.COMEndStr,
-                                        COMStartStr = e.commandInfo.COMStartStr,
-                                        MODbus = e.commandInfo.MODbus,
-                                        Name = e.commandInfo.Name,
-                                        PROFIbus = e.commandInfo.PROFIbus,
-                                        Protect = e.commandInfo.Protect,
-                                        SaveCmd = e.commandInfo.SaveCmd,
-                                        ShortDesc = e.commandInfo.ShortDesc,
-                                        TimeoutMS = e.commandInfo.TimeoutMS,
-                                        Unit = e.commandInfo.Unit,
-                                        MinValue = e.deviceInfo.Min,
-                                        MaxValue = e.deviceInfo.Max
+                                        CANopen = commandInfo.CANopen,
+                                        CmdAccess = commandInfo.CmdAccess,
+                                        CmdAccessType = commandInfo.CmdAccessType,
+                                        CmdGroup = commandInfo.CmdGroup,
+                                        CmdTxt = commandInfo.CmdTxt,
+                                        Color = commandInfo.Color,
+                                        COMCmd = commandInfo.COMCmd,
+                                        COMEndStr = commandInfo.COMEndStr,
+                                        COMStartStr = commandInfo.COMStartStr,
+                                        MODbus = commandInfo.MODbus,
+                                        Name = commandInfo.Name,
+                                        PROFIbus = commandInfo.PROFIbus,
+                                        Protect = commandInfo.Protect,
+                                        SaveCmd = commandInfo.SaveCmd,
+                                        ShortDesc = commandInfo.ShortDesc,
+                                        TimeoutMS = commandInfo.TimeoutMS,
+                                        Unit = commandInfo.Unit,
+                                        MinValue = deviceInfo.Min,
+                                        MaxValue = deviceInfo.Max
                                     };
                 return resultIEnumerable.ToArray();
             }
