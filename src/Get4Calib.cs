@@ -946,7 +946,6 @@ namespace FourPortViewer
 				CalibrationSavedCheckBox.Checked = true;
 				SaveAllCalib4Button.Enabled = false;
 			}
-			return;
 		}
 
 		private void ExitButton_Click(object sender, System.EventArgs e)
